@@ -6,6 +6,7 @@ using Carbon.Core;
 using Carbon.Core.Collections;
 using Carbon.Core.Numerics;
 using Carbon.Core.Pooling;
+using Carbon.Core.Text;
 
 using static Carbon.Scripting.Lua.LuaNative;
 
@@ -246,6 +247,7 @@ namespace Carbon.Scripting.Lua
         if (compiledCode != LUA_OK)
         {
           string errorMessage = mLuaState.ToString(-1);
+          mLuaState.Pop(1);
           Crash.Assert($"Lua Syntax - {errorMessage}");
           return null;
         }
@@ -253,10 +255,6 @@ namespace Carbon.Scripting.Lua
         object[] nullargs = new object[] { null };
         
         LuaClosure closure = LuaClosurePoolCreate(nullargs);
-        PushLuaClosure(closure.ClosureId);
-        
-        if (!mLuaState.SetMetaTable(-2))
-          Crash.Assert("Lua Syntax - could not set closure metatable.");
         
         int resultPosition = mLuaState.GetTop();
         
@@ -300,8 +298,8 @@ namespace Carbon.Scripting.Lua
       if (!isRootPath)
       {
         string[] pathParts = tablePath.Split(kPathSplitters);
-        rootPath           = pathParts[0];
-        path               = string.Join(".", pathParts, 1, pathParts.Length - 1);
+        rootPath           = string.Join(".", pathParts, 0, pathParts.Length - 1);
+        path               = pathParts[pathParts.Length - 1];
       }
       
       LuaCallBegin(rootPath);
@@ -320,8 +318,7 @@ namespace Carbon.Scripting.Lua
 
     public void SetIndex<T>(string tablePath, long tableIndex, T objectValue)
     {
-      string[] pathParts     = tablePath.Split(kPathSplitters);
-      string rootPath        = pathParts[0];
+      string rootPath        = tablePath;
       
       LuaCallBegin(rootPath);
       LuaCallPushArgument(objectValue);
@@ -411,8 +408,8 @@ namespace Carbon.Scripting.Lua
       if (!isRootPath) 
       {
         string[] pathParts   = tablePath.Split(kPathSplitters);
-        rootPath             = pathParts[0];
-        path                 = string.Join(".", pathParts, 1, pathParts.Length - 1);
+        rootPath             = string.Join(".", pathParts, 0, pathParts.Length - 1);
+        path                 = pathParts[pathParts.Length - 1];
       }
       
       LuaCallBegin(rootPath);
@@ -428,7 +425,7 @@ namespace Carbon.Scripting.Lua
         else
         {
           mLuaState.PushNil();
-          mLuaState.SetField(-(numberOfValues - 1), path);
+          mLuaState.SetField(-(numberOfValues + 1), path);
         }
       }
       
@@ -446,8 +443,6 @@ namespace Carbon.Scripting.Lua
         
         LuaCallBegin(rootPath);
         int numberOfValues   = LuaCallInvoke();
-        
-        mLuaState.SetField(-numberOfValues, path);
         
         mLuaState.GetField(-1, path);
         mLuaState.PushInteger(tableIndex);
@@ -480,12 +475,12 @@ namespace Carbon.Scripting.Lua
     {
       {
         LuaCallBegin(kGlobalTable);
-        LuaCallPushArgument<T>(Activator.CreateInstance<T>());
+        mLuaState.NewTable();
         LuaCallInvoke();
         
-        LuaCallEnd();
-        
         mLuaState.SetFieldHelper(LUA_REGISTRYINDEX, name);
+        
+        LuaCallEnd();
       }
 
       var overrideEntries = LuaExporter.GetWrapperFunctionData<T, T>();
@@ -512,7 +507,7 @@ namespace Carbon.Scripting.Lua
 
       {
         string code = $@"
-                      {name} = {{{enumType}_last = {int.MaxValue}}}";
+                      {name} = {{{enumType.Name}_last = {int.MaxValue}}}";
         
         Parse(code, name);
       }
@@ -733,7 +728,7 @@ namespace Carbon.Scripting.Lua
         int numberOfValues   = LuaCallInvoke();
 
         if (!mLuaState.TryGetTable(-numberOfValues, path))
-          mLuaState.SetField(-numberOfValues, path);
+          mLuaState.SetField(-(numberOfValues + 1), path);
 
         LuaCallEnd();
         
@@ -782,7 +777,7 @@ namespace Carbon.Scripting.Lua
       LuaCallBegin(tablePath);
       int numberOfValues = LuaCallInvoke();
 
-      mLuaState.Len(numberOfValues);
+      mLuaState.Len(-numberOfValues);
       
       int numberOfArrayElements = mLuaState.ToInteger(-1);
       PushValue(numberOfArrayElements + 1);
@@ -820,7 +815,8 @@ namespace Carbon.Scripting.Lua
 
       if (!entry.CallInvokeState)
       {
-        mThreadState.Call(entry.CallArguments - 1, entry.CallReturnValues);
+        if (mThreadState.Type(-(entry.CallArguments + 1)) == LUA_TFUNCTION)
+          mThreadState.Call(entry.CallArguments, LUA_MULTRET);
       }
       else
       {
@@ -833,7 +829,7 @@ namespace Carbon.Scripting.Lua
 
       entry.CallInvokeState = true;
       
-      var resultValue = mLuaState.GetTop() - entry.OpeningStackSize;
+      var resultValue = entry.CallReturnValues = mLuaState.GetTop() - entry.OpeningStackSize;
       
       return resultValue;
     }
@@ -897,11 +893,14 @@ namespace Carbon.Scripting.Lua
       {
         // We don't have any parents anymore so we will want to clean up the thread stack
         {
-          var value = mThreadState.GetTop();
+          var value = mThreadState.GetTop() - entry.OpeningStackSize;
           mThreadState.Pop(value);
         }
       }
 
+      entry.CallInvokeState  = false;
+      entry.CallArguments    = 0;
+      entry.CallReturnValues = 0;
       mInteropCallStackPool.Return(entry);
     }
 
@@ -920,11 +919,11 @@ namespace Carbon.Scripting.Lua
         recentEntry = entry;
       }
 
-      TraverseTables(mThreadState, path.Split(kPathSplitters), true);
-
       var nextEntry                 = mInteropCallStackPool.Reserve();
       nextEntry.OpeningStackSize    = mThreadState.GetTop();
       
+      TraverseTables(mThreadState, path.Split(kPathSplitters), false);
+
       mInteropCallStack.Push(nextEntry);
       
       if (recentEntry != null)
@@ -946,7 +945,8 @@ namespace Carbon.Scripting.Lua
         recentEntry = entry;
       }
       
-      mThreadState.PushCClosure(null, 0);
+      var nextEntry              = mInteropCallStackPool.Reserve();
+      nextEntry.OpeningStackSize = mThreadState.GetTop();
       
       LuaClosure ourClosure = closure;
       if (!mLuaClosures.ContainsKey(closure.ClosureId))
@@ -959,11 +959,6 @@ namespace Carbon.Scripting.Lua
       
       // Push to top of stack, and set it as a closure.
       PushLuaClosure(ourClosure.ClosureId);
-
-      mThreadState.SetMetaTable(-2);
-    
-      var nextEntry              = mInteropCallStackPool.Reserve();
-      nextEntry.OpeningStackSize = mThreadState.GetTop();
       
       mInteropCallStack.Push(nextEntry);
       
@@ -1055,6 +1050,7 @@ namespace Carbon.Scripting.Lua
       // Push Name table into the layer
       mLuaState.PushInteger(tableId);
       mLuaState.GetTable(-2);
+      mLuaState.Remove(-2);
     }
 
     private static void TraverseTables(LuaState luaState, string[] pathParts, bool ignoreLast)
@@ -1066,7 +1062,7 @@ namespace Carbon.Scripting.Lua
         if (i == 0)
         {
           if (!LuaState.IsStandardTableName(table))
-            luaState.PushNewTableIfDoesntExist(table);
+            luaState.PushNewGlobalTableIfDoesntExist(table);
           else if (!luaState.TryGetGlobal(table))
             Crash.Assert($"[Carbon Lua Interop] - Could not retrieve table {table} from lua");
         }
@@ -1273,6 +1269,7 @@ namespace Carbon.Scripting.Lua
         if (t == typeof(Radian))    mPushPrimitiveDelegate = numberDelegate;
         
         if (t == typeof(int)) mPushPrimitiveDelegate = integer32Delegate;
+        if (t == typeof(object)) mPushPrimitiveDelegate = (state, value) => state.PushValue(value);
         
         if (mPushPrimitiveDelegate == null)
           Crash.Assert("PrimitiveTypeSetter: " + t.FullName);

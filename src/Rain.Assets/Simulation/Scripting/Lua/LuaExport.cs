@@ -31,3 +31,21 @@ namespace Carbon.Scripting.Lua
     }
   }
 }
+
+namespace Carbon.Scripting.Lua
+{
+  // Written by the engine's code generator (or by hand) for a type whose functions Lua may call.
+  public interface IWrapperFunctionProvider
+  {
+    WrapperFunctionData<T>[] Get<T>();
+  }
+
+  public static class LuaExporter
+  {
+    public static WrapperFunctionData<T>[] GetWrapperFunctionData<TProvider, T>()
+    {
+      var provider = (IWrapperFunctionProvider)Activator.CreateInstance<TProvider>();
+      return provider.Get<T>();
+    }
+  }
+}
