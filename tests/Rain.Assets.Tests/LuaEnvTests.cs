@@ -95,8 +95,9 @@ namespace Rain.Assets.Tests
     public void ScriptOutputGoesToTheCallbacks()
     {
       var env = NewEnv();
-      env.Parse("print('hi') print() info(3) screenprint('shown') screenprint(1, 2)", "output");
-      Assert.Equal(new[] { "hi", "", "[INFO] 3" }, mPrinted);
+      env.Parse("print('hi') print() info(3) screenprint('shown') screenprint(1, 2) " +
+                "coroutine.wrap(function() print('in a coroutine') end)()", "output");
+      Assert.Equal(new[] { "hi", "", "[INFO] 3", "in a coroutine" }, mPrinted);
       Assert.Equal(new[] { "shown", "ERROR: Prints on the Screen take only one argument" }, mScreen);
 
       var replaced = new List<string>();

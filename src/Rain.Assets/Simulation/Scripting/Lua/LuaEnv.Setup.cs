@@ -31,9 +31,9 @@ namespace Carbon.Scripting.Lua
       SetPrintCallack(config.PrintCallback);
       SetOnScreenCallback(config.ScreenPrintCallback);
 
-      mInternalPrint = InternalPrint;
-      mInfoPrint     = InfoPrint;
-      mScreenPrint   = ScreenPrint;
+      mInternalPrint = WithCallState(InternalPrint);
+      mInfoPrint     = WithCallState(InfoPrint);
+      mScreenPrint   = WithCallState(ScreenPrint);
       mAtPanic       = AtPanic;
 
       mLuaState.PushCFunction(mInternalPrint);
@@ -86,16 +86,29 @@ namespace Carbon.Scripting.Lua
     {
       T instance = Activator.CreateInstance<T>();
 
-      LuaCFunction call = state =>
+      LuaCFunction call = WithCallState(state =>
       {
         int top = state.GetTop();
         function(this, instance);
         return state.GetTop() - top;
-      };
+      });
 
       var closure = LuaClosurePoolCreate(new object[] { call });
       PushLuaClosure(closure.ClosureId);
       return closure;
+    }
+
+    // Lua's calls into C# run with CallState set to the Lua thread (a coroutine, say) that made them.
+    private LuaCFunction WithCallState(LuaCFunction function)
+    {
+      return state =>
+      {
+        var previous = CallState;
+        CallState    = state;
+        int results  = function(state);
+        CallState    = previous;
+        return results;
+      };
     }
 
     public void PushLuaClosure(int closureId)
