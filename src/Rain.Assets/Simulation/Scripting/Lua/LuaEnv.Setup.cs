@@ -13,9 +13,9 @@ namespace Carbon.Scripting.Lua
     {
       sLock ??= new object();
 
-      mLuaState   = new LuaState();
+      mLuaState    = new LuaState();
       mThreadState = mLuaState;
-      CallState   = mLuaState;
+      CallState    = mLuaState;
 
       mPrintStringBuilder     = new StringBuilder(config.PrintStringBuilderInitialSize);
       mObjectLinkage          = new LuaCLIObjectLinkage(config.ObjectLinkageInitialSize);
