@@ -96,8 +96,8 @@ namespace Rain.Assets.Tests
     {
       var env = NewEnv();
       env.Parse("print('hi') print() info(3) screenprint('shown') screenprint(1, 2) " +
-                "coroutine.wrap(function() print('in a coroutine') end)()", "output");
-      Assert.Equal(new[] { "hi", "", "[INFO] 3", "in a coroutine" }, mPrinted);
+                "coroutine.wrap(function() print('in a coroutine') end)() print('a', 1, nil) info('x', 2)", "output");
+      Assert.Equal(new[] { "hi", "", "[INFO] 3", "in a coroutine", "a\t1\tnil", "[INFO] x\t2" }, mPrinted);
       Assert.Equal(new[] { "shown", "ERROR: Prints on the Screen take only one argument" }, mScreen);
 
       var replaced = new List<string>();
@@ -164,10 +164,12 @@ namespace Rain.Assets.Tests
       Assert.True(env.TableTryNew("arr"));
       Assert.False(env.TableTryNew("a.arr"));
       Assert.False(env.TableTryNew("made.sub"));
+      Assert.False(env.TableTryNew("made.sub.deep"));
 
       env.SetIndex("arr", 1, 10);
       env.SetIndex("a.arr", 1, 20);
-      env.TableTryNew("a.arr");
+      Assert.True(env.TableTryNew("a.arr"));
+      env.SetIndex("made.sub.deep", 1, 30);
       env.TableAppend("arr", 11);
       env.TableAppend("a.arr", 21);
       env.TableAppend("fresh.list", 5);
@@ -177,9 +179,10 @@ namespace Rain.Assets.Tests
 
       env.DeleteIndex("arr", 1);
       env.DeleteIndex("a.arr", 1);
+      env.DeleteIndex("made.sub.deep", 1);
       env.Set("nums", new[] { 4, 5, 6 });
       env.Parse("ok = arr[1] == nil and arr[2] == 11 and a.arr[1] == nil and a.arr[2] == 21 " +
-                "and type(made.sub) == 'table' and #fresh.list == 1 and #nums == 3 and nums[3] == 6", "tables");
+                "and type(made.sub.deep) == 'table' and made.sub.deep[1] == nil and made.sub['sub.deep'] == nil and #fresh.list == 1 and #nums == 3 and nums[3] == 6", "tables");
       Assert.True(env.Get<bool>("ok"));
       Assert.Equal(0, env.LuaState.GetTop());
     }
@@ -218,7 +221,7 @@ namespace Rain.Assets.Tests
       env.Parse("function two() return 1, 2 end", "two");
       env.LuaCallBegin("two");
       env.LuaCallInvoke();
-      Assert.Contains("Cannot get return value 3", Reports(() => env.LuaCallGetReturnValue<int>(3)));
+      Assert.Contains("Cannot get return value 2", Reports(() => env.LuaCallGetReturnValue<int>(2)));
       Assert.Contains("PushArgument is only valid", Reports(() => env.LuaCallPushArgument(1)));
       env.LuaCallEnd();
     }
@@ -227,8 +230,10 @@ namespace Rain.Assets.Tests
     public void TableAndClosureHandles()
     {
       var env     = NewEnv();
+      env.CreateLuaTable();
+      env.Parse("first = 1", "first");
       var table   = env.CreateLuaTable();
-      var closure = env.Parse("function pass(t, f, tableId, closureId) return type(t), type(f), tableId, closureId end", "pass");
+      var closure = env.Parse("function pass(t, f, tableId, closureId) t.seen = true return type(t), type(f), tableId, closureId end", "pass");
       Assert.Same(table, env.GetLuaTable(table.Id));
 
       env.LuaCallBegin("pass");
@@ -239,9 +244,17 @@ namespace Rain.Assets.Tests
       Assert.Equal(4, env.LuaCallInvoke());
       Assert.Equal("table", env.LuaCallGetReturnValue<string>(0));
       Assert.Equal("function", env.LuaCallGetReturnValue<string>(1));
-      Assert.Same(table, env.GetValue<LuaTable>(2));
-      Assert.Same(closure, env.GetValue<LuaClosure>(3));
+      Assert.Same(table, env.LuaCallGetReturnValue<LuaTable>(2));
+      Assert.Same(closure, env.LuaCallGetReturnValue<LuaClosure>(3));
       env.LuaCallEnd();
+
+      env.Set("again", table);
+      env.Parse("kept = again.seen == true", "kept");
+      Assert.True(env.Get<bool>("kept"));
+      env.Set("tableId", table.Id);
+      env.Set("ids.closure", closure.ClosureId);
+      Assert.Same(table, env.Get<LuaTable>("tableId"));
+      Assert.Same(closure, env.Get<LuaClosure>("ids.closure"));
 
       Assert.Contains("Could not find lua table at index 99", Reports(() => Assert.Null(env.GetLuaTable(99))));
       Assert.Contains("Could not find lua closure at index 99", Reports(() => Assert.Null(env.GetLuaClosure(99))));
@@ -276,7 +289,8 @@ namespace Rain.Assets.Tests
           env.PushValue(a * b);
           env.PushValue(self != null);
         });
-        return (WrapperFunctionData<T>[])(object)new[] { sumAndProduct };
+        var fail = new WrapperFunctionData<Exports>("fail", 2, (env, self) => throw new InvalidOperationException("thrown"));
+        return (WrapperFunctionData<T>[])(object)new[] { sumAndProduct, fail };
       }
     }
 
@@ -289,6 +303,10 @@ namespace Rain.Assets.Tests
       Assert.Equal(7, env.Get<int>("s"));
       Assert.Equal(12, env.Get<int>("p"));
       Assert.True(env.Get<bool>("self"));
+
+      string reports = Reports(() => env.Parse("coroutine.wrap(function() debug.getregistry().exports.fail() end)()", "fails"));
+      Assert.Contains("thrown", reports);
+      Assert.Same(env.LuaState, env.CallState);
       Assert.Equal(0, env.LuaState.GetTop());
     }
 

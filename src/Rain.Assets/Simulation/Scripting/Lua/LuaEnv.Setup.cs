@@ -105,9 +105,14 @@ namespace Carbon.Scripting.Lua
       {
         var previous = CallState;
         CallState    = state;
-        int results  = function(state);
-        CallState    = previous;
-        return results;
+        try
+        {
+          return function(state);
+        }
+        finally
+        {
+          CallState = previous;
+        }
       };
     }
 

@@ -144,10 +144,11 @@ namespace Carbon.Scripting.Lua
         return 0;
       }
 
+      mPrintStringBuilder.Clear();
       for (int i = 1; i <= numberOfArgs; ++i)
-        StringTreatment(state);
+        mPrintStringBuilder.Append(i > 1 ? "\t" : "").Append(state.ToString(i));
 
-      Print(CallState.ToString(-1));
+      Print(mPrintStringBuilder.ToString());
       return 0;
     }
     
@@ -175,10 +176,11 @@ namespace Carbon.Scripting.Lua
         return 0;
       }
       
+      mPrintStringBuilder.Clear();
       for (int i = 1; i <= numberOfArgs; ++i)
-        StringTreatment(state);
+        mPrintStringBuilder.Append(i > 1 ? "\t" : "").Append(state.ToString(i));
 
-      string infoMessage = CallState.ToString(-1);
+      string infoMessage = mPrintStringBuilder.ToString();
       mExternalPrint(string.Format("[INFO] {0}", infoMessage));
       return 0;
     }
@@ -439,9 +441,9 @@ namespace Carbon.Scripting.Lua
       
       if (pathParts.Length > 1) 
       {
-        string path          = string.Join(".", pathParts, 1, pathParts.Length - 1);
+        string path          = pathParts[pathParts.Length - 1];
         
-        LuaCallBegin(rootPath);
+        LuaCallBegin(string.Join(".", pathParts, 0, pathParts.Length - 1));
         int numberOfValues   = LuaCallInvoke();
         
         mLuaState.GetField(-1, path);
@@ -699,13 +701,13 @@ namespace Carbon.Scripting.Lua
       
       private static LuaTable LuaTableDelegate(LuaEnv env, int index)
       {
-        var tableId = env.LuaCallGetReturnValue<int>(index);
+        var tableId = env.GetValue<int>(index);
         return env.GetLuaTable(tableId);
       }
 
       private static LuaClosure LuaClosureDelegate(LuaEnv env, int index)
       {
-        var closureId = env.LuaCallGetReturnValue<int>(index);
+        var closureId = env.GetValue<int>(index);
         return env.GetLuaClosure(closureId);
       }
 
@@ -718,21 +720,22 @@ namespace Carbon.Scripting.Lua
     public bool TableTryNew(string tablePath)
     {
       string[] pathParts     = tablePath.Split(kPathSplitters);
-      string rootPath        = pathParts[0];
+      string rootPath        = string.Join(".", pathParts, 0, pathParts.Length - 1);
       
       if (pathParts.Length > 1) 
       {
-        string path          = string.Join(".", pathParts, 1, pathParts.Length - 1);
+        string path          = pathParts[pathParts.Length - 1];
         
         LuaCallBegin(rootPath);
         int numberOfValues   = LuaCallInvoke();
 
-        if (!mLuaState.TryGetTable(-numberOfValues, path))
+        bool exists          = mLuaState.TryGetTable(-numberOfValues, path);
+        if (!exists)
           mLuaState.SetField(-(numberOfValues + 1), path);
 
         LuaCallEnd();
         
-        return false;
+        return exists;
       }
       
       // Try get global will return false if the table didn't already exist.
@@ -862,7 +865,7 @@ namespace Carbon.Scripting.Lua
         return  default(T);
       }
 
-      if (index > entry.CallReturnValues)
+      if (index >= entry.CallReturnValues)
       {
         Crash.Assert($"LuaCallGetReturnValue: Cannot get return value {index} the Lua Call only returns {entry.CallReturnValues} values");
         return  default(T);
@@ -1042,9 +1045,15 @@ namespace Carbon.Scripting.Lua
         mLuaState.GetField(LUA_REGISTRYINDEX, kLuaTableRegistryName);
       }
       
-      // Push Name table into the layer
+      // Push Name table into the layer, keeping the one it already holds
       mLuaState.PushInteger(tableId);
-      mLuaState.NewTable();
+      mLuaState.PushValue(-1);
+      mLuaState.GetTable(-3);
+      if (mLuaState.Type(-1) == LUA_TNIL)
+      {
+        mLuaState.Pop(1);
+        mLuaState.NewTable();
+      }
       mLuaState.SetTable(-3);
       
       // Push Name table into the layer
