@@ -254,9 +254,7 @@ namespace Carbon.Scripting.Lua
           return null;
         }
 
-        object[] nullargs = new object[] { null };
-        
-        LuaClosure closure = LuaClosurePoolCreate(nullargs);
+        LuaClosure closure = LuaClosurePoolCreate(new object[] { null });
         
         int resultPosition = mLuaState.GetTop();
         
@@ -320,9 +318,7 @@ namespace Carbon.Scripting.Lua
 
     public void SetIndex<T>(string tablePath, long tableIndex, T objectValue)
     {
-      string rootPath        = tablePath;
-      
-      LuaCallBegin(rootPath);
+      LuaCallBegin(tablePath);
       LuaCallPushArgument(objectValue);
       LuaCallInvoke();
       
@@ -444,7 +440,7 @@ namespace Carbon.Scripting.Lua
         string path          = pathParts[pathParts.Length - 1];
         
         LuaCallBegin(string.Join(".", pathParts, 0, pathParts.Length - 1));
-        int numberOfValues   = LuaCallInvoke();
+        LuaCallInvoke();
         
         mLuaState.GetField(-1, path);
         mLuaState.PushInteger(tableIndex);
@@ -460,7 +456,7 @@ namespace Carbon.Scripting.Lua
       {
         // Root level index set
         LuaCallBegin(rootPath);
-        int numberOfValues    = LuaCallInvoke();
+        LuaCallInvoke();
         
         mLuaState.GetGlobal(rootPath);
         mLuaState.PushInteger(tableIndex);
@@ -493,8 +489,8 @@ namespace Carbon.Scripting.Lua
       
       for (int i = 0; i < overrideEntries.Length; i++)
       {
-        var entry   = overrideEntries[i];
-        var luaCall = LuaStaticClosurePoolCreate<T>(entry.Function);
+        var entry = overrideEntries[i];
+        LuaStaticClosurePoolCreate<T>(entry.Function);
         
         mLuaState.SetFieldHelper(tableRegistryIndex, entry.Name);
         mLuaState.Pop(1);
@@ -832,9 +828,9 @@ namespace Carbon.Scripting.Lua
 
       entry.CallInvokeState = true;
       
-      var resultValue = entry.CallReturnValues = mLuaState.GetTop() - entry.OpeningStackSize;
+      entry.CallReturnValues = mLuaState.GetTop() - entry.OpeningStackSize;
       
-      return resultValue;
+      return entry.CallReturnValues;
     }
 
     public int LuaCallGetNumberOfReturnValues()
@@ -895,10 +891,7 @@ namespace Carbon.Scripting.Lua
       if (mInteropCallStack.Count == 0)
       {
         // We don't have any parents anymore so we will want to clean up the thread stack
-        {
-          var value = mThreadState.GetTop() - entry.OpeningStackSize;
-          mThreadState.Pop(value);
-        }
+        mThreadState.Pop(mThreadState.GetTop() - entry.OpeningStackSize);
       }
 
       entry.CallInvokeState  = false;
