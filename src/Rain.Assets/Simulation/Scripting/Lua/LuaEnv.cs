@@ -244,9 +244,9 @@ namespace Carbon.Scripting.Lua
     {
       lock (sLock)
       {
-        var compiledCode = mLuaState.LoadString(codeText, debugName);
+        var loadStatus = mLuaState.LoadString(codeText, debugName);
         
-        if (compiledCode != LUA_OK)
+        if (loadStatus != LUA_OK)
         {
           string errorMessage = mLuaState.ToString(-1);
           mLuaState.Pop(1);
@@ -512,12 +512,12 @@ namespace Carbon.Scripting.Lua
 
       mLuaState.GetGlobal(name);
       
-      int tableRegistryIndex = mLuaState.GetTop();
+      int enumTableIndex = mLuaState.GetTop();
       
       foreach (var value in values)
       {
         mLuaState.PushValue(value);
-        mLuaState.SetField(tableRegistryIndex, StringCache.Sanitize(value.ToString()));
+        mLuaState.SetField(enumTableIndex, StringCache.Sanitize(value.ToString()));
         
         mLuaState.Pop(1);
       }
